@@ -43,7 +43,7 @@ namespace ElveTec.DBManager
         /// </summary>
         internal static DataSet ExecuteDataset(string connectionString, string spName, SqlParameter[] commandParameters)
         {
-            return Fill(connectionString, CommandType.StoredProcedure, spName, commandParameters);
+            return Run(connectionString, CommandType.StoredProcedure, spName, commandParameters, Fill);
         }
 
         /// <summary>
@@ -51,7 +51,7 @@ namespace ElveTec.DBManager
         /// </summary>
         internal static DataSet ExecuteDataset(string connectionString, CommandType commandType, string commandText)
         {
-            return Fill(connectionString, commandType, commandText, null);
+            return Run(connectionString, commandType, commandText, null, Fill);
         }
 
         /// <summary>
@@ -76,11 +76,7 @@ namespace ElveTec.DBManager
         /// <returns>Number of affected rows</returns>
         internal static int ExecuteNonQuery(string connectionString, string spName, SqlParameter[] commandParameters)
         {
-            using (SqlConnection connection = new SqlConnection(connectionString))
-            {
-                connection.Open();
-                return CreateCommand(connection, CommandType.StoredProcedure, spName, commandParameters).ExecuteNonQuery();
-            }
+            return Run(connectionString, CommandType.StoredProcedure, spName, commandParameters, command => command.ExecuteNonQuery());
         }
 
         /// <summary>
@@ -89,11 +85,7 @@ namespace ElveTec.DBManager
         /// <returns>Number of affected rows</returns>
         internal static int ExecuteNonQuery(string connectionString, CommandType commandType, string commandText)
         {
-            using (SqlConnection connection = new SqlConnection(connectionString))
-            {
-                connection.Open();
-                return CreateCommand(connection, commandType, commandText, null).ExecuteNonQuery();
-            }
+            return Run(connectionString, commandType, commandText, null, command => command.ExecuteNonQuery());
         }
 
         /// <summary>
@@ -101,11 +93,7 @@ namespace ElveTec.DBManager
         /// </summary>
         internal static object ExecuteScalar(string connectionString, string spName, SqlParameter[] commandParameters)
         {
-            using (SqlConnection connection = new SqlConnection(connectionString))
-            {
-                connection.Open();
-                return CreateCommand(connection, CommandType.StoredProcedure, spName, commandParameters).ExecuteScalar();
-            }
+            return Run(connectionString, CommandType.StoredProcedure, spName, commandParameters, command => command.ExecuteScalar());
         }
 
         /// <summary>
@@ -113,11 +101,7 @@ namespace ElveTec.DBManager
         /// </summary>
         internal static object ExecuteScalar(string connectionString, CommandType commandType, string commandText)
         {
-            using (SqlConnection connection = new SqlConnection(connectionString))
-            {
-                connection.Open();
-                return CreateCommand(connection, commandType, commandText, null).ExecuteScalar();
-            }
+            return Run(connectionString, commandType, commandText, null, command => command.ExecuteScalar());
         }
 
         #endregion
@@ -137,17 +121,25 @@ namespace ElveTec.DBManager
         }
 
         /// <summary>
-        /// Fills a DataSet with every result of the command.
+        /// Opens a connection, runs execute on the command and closes the connection again.
         /// </summary>
-        private static DataSet Fill(string connectionString, CommandType commandType, string commandText, SqlParameter[] commandParameters)
+        private static T Run<T>(string connectionString, CommandType commandType, string commandText, SqlParameter[] commandParameters, Func<SqlCommand, T> execute)
         {
             using (SqlConnection connection = new SqlConnection(connectionString))
             {
                 connection.Open();
-                DataSet dataSet = new DataSet();
-                new SqlDataAdapter(CreateCommand(connection, commandType, commandText, commandParameters)).Fill(dataSet);
-                return dataSet;
+                return execute(CreateCommand(connection, commandType, commandText, commandParameters));
             }
+        }
+
+        /// <summary>
+        /// Fills a DataSet with every result of the command.
+        /// </summary>
+        private static DataSet Fill(SqlCommand command)
+        {
+            DataSet dataSet = new DataSet();
+            new SqlDataAdapter(command).Fill(dataSet);
+            return dataSet;
         }
 
         /// <summary>

@@ -178,9 +178,10 @@ struct update
     int in_section, done;
 };
 
-static void write_entry(struct update *u)
+/* Writes the entry under the given spelling of its name. */
+static void write_entry(struct update *u, const char *key, int key_length)
 {
-    fprintf(u->out, "%s=%s\n", u->key, u->value);
+    fprintf(u->out, "%.*s=%s\n", key_length, key, u->value);
     u->done = 1;
 }
 
@@ -196,12 +197,12 @@ static void visit_update(void *state, const char *line, const char *line_end, in
     {
         /* Leaving the section: the entry was not there, so it goes at the section's end. */
         if (u->in_section && !u->done)
-            write_entry(u);
+            write_entry(u, u->key, (int)strlen(u->key));
         u->in_section = same_name(u->section, section, section_end);
     }
     else if (u->in_section && !u->done && key != NULL && same_name(u->key, key, key_end))
     {
-        write_entry(u);
+        write_entry(u, key, (int)(key_end - key));
         return;
     }
     fprintf(u->out, "%.*s\n", (int)(line_end - line), line);
@@ -225,11 +226,11 @@ long WritePrivateProfileString(const char *section, const char *key, const char 
     text = read_file(file_name);
     walk(text, visit_update, &u);
     if (u.in_section && !u.done)
-        write_entry(&u);
+        write_entry(&u, key, (int)strlen(key));
     if (!u.done)
     {
         fprintf(u.out, "[%s]\n", section);
-        write_entry(&u);
+        write_entry(&u, key, (int)strlen(key));
     }
     free(text);
     if (fclose(u.out) != 0 || rename(temp_name, file_name) != 0)
