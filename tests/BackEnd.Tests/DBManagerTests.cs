@@ -22,6 +22,18 @@ namespace BackEnd.Tests
         public int Procedure(string strSpName, params object[] namesAndValues) { return AbstractDBManager.ExecuteNonQuery(strSpName, Params(namesAndValues)); }
         public DataTable ProcedureTable(string strSpName, params object[] namesAndValues) { return AbstractDBManager.ExecuteDataTable(strSpName, Params(namesAndValues)); }
 
+        public object Output(string strSpName, string strName)
+        {
+            ParamList[] parameters = { new ParamList(strName, (object)0) { Direction = ParameterDirection.Output } };
+            AbstractDBManager.ExecuteNonQuery(strSpName, parameters);
+            return parameters[0].Value;
+        }
+
+        public object SendDate(string strSpName, string strName, DateTime dtValue)
+        {
+            return AbstractDBManager.ExecuteScalar(strSpName, new[] { new ParamList(strName, DbType.DateTime) { Value = dtValue } });
+        }
+
         private static ParamList[] Params(object[] namesAndValues)
         {
             ParamList[] parameters = new ParamList[namesAndValues.Length / 2];
@@ -42,13 +54,16 @@ namespace BackEnd.Tests
         }
     }
 
-    public sealed class OleDbDatabase : IDisposable
+    /// <summary>
+    /// A SQLite database of two patients and saved queries, and the calls of a domain configured for it.
+    /// </summary>
+    public abstract class TestDatabase : IDisposable
     {
-        public readonly string strFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
-        private readonly ConfiguredDomain domain;
-        public readonly DBCalls calls;
+        protected readonly string strFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+        private ConfiguredDomain domain;
+        public DBCalls calls;
 
-        public OleDbDatabase()
+        protected TestDatabase()
         {
             using (SqliteConnection connection = new SqliteConnection("Data Source=" + strFile))
             {
@@ -58,16 +73,29 @@ namespace BackEnd.Tests
                     "CREATE TABLE Patients (Id INTEGER, Name TEXT); INSERT INTO Patients VALUES (1, 'Ann'), (2, 'Bob');" +
                     "CREATE TABLE SavedQueries (Name TEXT PRIMARY KEY, Body TEXT);" +
                     "INSERT INTO SavedQueries VALUES ('GetPatient', 'SELECT Name FROM Patients WHERE Id = @Id')," +
-                    " ('RenamePatient', 'UPDATE Patients SET Name = @Name WHERE Id = @Id');";
+                    " ('RenamePatient', 'UPDATE Patients SET Name = @Name WHERE Id = @Id')," +
+                    " ('CountPatients', 'SELECT COUNT(*) AS Total FROM Patients'), ('Echo', 'SELECT @Value');";
                 command.ExecuteNonQuery();
             }
-            domain = new ConfiguredDomain("ActiveDB", "OLEDB", "OLEDB", "Provider=Microsoft.ACE.OLEDB.12.0;Data Source=" + strFile);
+        }
+
+        protected void Configure(string strActiveDB, string strConnectionString)
+        {
+            domain = new ConfiguredDomain("ActiveDB", strActiveDB, strActiveDB, strConnectionString);
             calls = domain.Create<DBCalls>();
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             domain.Dispose();
+        }
+    }
+
+    public sealed class OleDbDatabase : TestDatabase
+    {
+        public OleDbDatabase()
+        {
+            Configure("OLEDB", "Provider=Microsoft.ACE.OLEDB.12.0;Data Source=" + strFile);
         }
     }
 
