@@ -380,9 +380,9 @@ namespace SqlServer
         private static object ReadValue(BinaryReader reader, out Type type)
         {
             byte token = reader.ReadByte();
-            if (token == 0xE7 || token == 0xA7 || token == 0xEF || token == 0xAF)
+            if (token == 0xE7 || token == 0xA7)
             {
-                Encoding encoding = token == 0xE7 || token == 0xEF ? Encoding.Unicode : Encoding.GetEncoding(1252);
+                Encoding encoding = token == 0xE7 ? Encoding.Unicode : Encoding.GetEncoding(1252);
                 type = typeof(string);
                 ushort maxLength = reader.ReadUInt16();
                 reader.ReadBytes(5);
@@ -424,15 +424,13 @@ namespace SqlServer
             switch (token)
             {
                 case 0x26:
-                    return valueSize == 8 ? BitConverter.ToInt64(data, 0) : valueSize == 4 ? BitConverter.ToInt32(data, 0) : valueSize == 2 ? BitConverter.ToInt16(data, 0) : data[0];
+                    return valueSize == 8 ? BitConverter.ToInt64(data, 0) : BitConverter.ToInt32(data, 0);
                 case 0x68:
                     return data[0] != 0;
                 case 0x6D:
-                    return valueSize == 8 ? BitConverter.ToDouble(data, 0) : BitConverter.ToSingle(data, 0);
+                    return BitConverter.ToDouble(data, 0);
                 default:
-                    return valueSize == 8
-                        ? dtBase.AddDays(BitConverter.ToInt32(data, 0)).AddMilliseconds(BitConverter.ToUInt32(data, 4) * 10 / 3.0)
-                        : dtBase.AddDays(BitConverter.ToUInt16(data, 0)).AddMinutes(BitConverter.ToUInt16(data, 2));
+                    return dtBase.AddDays(BitConverter.ToInt32(data, 0)).AddMilliseconds(BitConverter.ToUInt32(data, 4) * 10 / 3.0);
             }
         }
 
