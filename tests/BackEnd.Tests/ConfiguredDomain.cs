@@ -11,6 +11,10 @@ namespace BackEnd.Tests
     /// </summary>
     internal sealed class ConfiguredDomain : IDisposable
     {
+        /// <summary>
+        /// Mono's AppDomain calls race when test classes make them at once.
+        /// </summary>
+        private static readonly object objDomainLock = new object();
         private readonly AppDomain domain;
 
         public ConfiguredDomain(params string[] keysAndValues)
@@ -20,7 +24,8 @@ namespace BackEnd.Tests
                 string.Concat(Enumerable.Range(0, keysAndValues.Length / 2).Select(i =>
                     "<add key=\"" + keysAndValues[2 * i] + "\" value=\"" + SecurityElement.Escape(keysAndValues[2 * i + 1]) + "\" />")) +
                 "</appSettings></configuration>");
-            domain = AppDomain.CreateDomain("Configured" + Guid.NewGuid(), null, new AppDomainSetup
+            lock (objDomainLock)
+                domain = AppDomain.CreateDomain("Configured" + Guid.NewGuid(), null, new AppDomainSetup
             {
                 ApplicationBase = AppDomain.CurrentDomain.BaseDirectory,
                 ConfigurationFile = strConfig,
@@ -32,12 +37,14 @@ namespace BackEnd.Tests
         /// </summary>
         public T Create<T>() where T : MarshalByRefObject
         {
-            return (T)domain.CreateInstanceAndUnwrap(typeof(T).Assembly.FullName, typeof(T).FullName);
+            lock (objDomainLock)
+                return (T)domain.CreateInstanceAndUnwrap(typeof(T).Assembly.FullName, typeof(T).FullName);
         }
 
         public void Dispose()
         {
-            AppDomain.Unload(domain);
+            lock (objDomainLock)
+                AppDomain.Unload(domain);
         }
     }
 }
