@@ -18,11 +18,15 @@ namespace BackEnd.Tests
     public sealed class DataServiceHost : IDisposable
     {
         public readonly SeigalDataService.SeigalDataService dataService = new SeigalDataService.SeigalDataService();
-        private readonly ServiceHost host;
+        private ServiceHost host;
 
         public DataServiceHost()
         {
-            host = SeigalDataService.SeigalDataService.Host(dataService, "http://127.0.0.1:8734/SeigalDataService");
+            // Mono's ServiceHost.Open leaves an ambient TransactionScope on its thread, which makes
+            // later SQLite opens there throw: open it on a thread of its own.
+            Thread opener = new Thread(() => host = SeigalDataService.SeigalDataService.Host(dataService, "http://127.0.0.1:8734/SeigalDataService"));
+            opener.Start();
+            opener.Join();
         }
 
         public void Dispose()
