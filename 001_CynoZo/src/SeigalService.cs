@@ -189,10 +189,7 @@ namespace CynoZo
             job.MessageLogging += (sender, strMessage, logType) => EventLog.WriteEntry(strMessage, logType);
 
             Thread th = new Thread(() => RunJob(job));
-            lock (workSet)
-            {
-                job.SetThread(th);
-            }
+            job.SetThread(th);
             th.Start();
         }
 

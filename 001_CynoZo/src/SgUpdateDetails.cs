@@ -220,17 +220,19 @@ namespace CynoZo
         //strThreadWorkId from hashset.
         public bool SetThread(Thread th)
         {
-            // This reads and writes the shared set without locking it, unlike IsNewWork and
-            // Dispose, so callers must not run it at the same time as them.
-            if (workSet.ContainsKey(this.strThreadWorkId))
+            // Locked like IsNewWork and Dispose, as other jobs' threads use the same set.
+            lock (workSet)
             {
-                ThreadWorkData workData = workSet[this.strThreadWorkId];
-                // The original start time is kept, so the 30-minute limit counts from
-                // registration, not from when the thread was attached.
-                workSet[this.strThreadWorkId] = new ThreadWorkData(workData.startTime, th);
-                return true;
+                if (workSet.ContainsKey(this.strThreadWorkId))
+                {
+                    ThreadWorkData workData = workSet[this.strThreadWorkId];
+                    // The original start time is kept, so the 30-minute limit counts from
+                    // registration, not from when the thread was attached.
+                    workSet[this.strThreadWorkId] = new ThreadWorkData(workData.startTime, th);
+                    return true;
+                }
+                return false;
             }
-            return false;
         }
 
         public void SetTablesAsNormal()
@@ -322,6 +324,11 @@ namespace CynoZo
                 RaiseMessageLoggingEvent(this.ServiceInfoKey + "\r\n\r\n" + this.updateStatus.ToString() + " Thread Completed!", EventLogEntryType.Information);
 
          
+                // The connections that the getters opened are released with the job.
+                foreach (OleDbConnection con in new[] { conSeigal, conAppDB, conTorderaDB })
+                    if (con != null)
+                        con.Dispose();
+
                 // We need to remove the strThreadWorkId from the set
                 workSet.Remove(strThreadWorkId);
             }

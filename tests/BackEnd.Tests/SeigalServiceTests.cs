@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Configuration;
+using System.Data;
 using System.IO;
 using System.ServiceModel;
 using System.ServiceProcess;
@@ -113,12 +114,15 @@ namespace BackEnd.Tests
         public void ARunningJobIsNoNewWorkUntilItIsDisposed()
         {
             Dictionary<string, ThreadWorkData> workSet = new Dictionary<string, ThreadWorkData>();
-            SgUpdateDetails job = new SgUpdateDetails("Desk1", "", "", "", SgUpdateStatus.SgClientQueue, workSet);
+            SgUpdateDetails job = new SgUpdateDetails("Desk1", "Data Source=:memory:", "", "", SgUpdateStatus.SgClientQueue, workSet);
+            var conSeigal = job.SeigalConnection;
+            Assert.Equal(ConnectionState.Open, conSeigal.State);
 
             Assert.True(job.IsNewWork());
             Assert.False(new SgUpdateDetails("Desk1", "", "", "", SgUpdateStatus.SgClientQueue, workSet).IsNewWork());
             Assert.True(new SgUpdateDetails("Desk1", "", "", "", SgUpdateStatus.SgClientDownload, workSet).IsNewWork());
             job.Dispose();
+            Assert.Equal(ConnectionState.Closed, conSeigal.State);
             Assert.True(new SgUpdateDetails("Desk1", "", "", "", SgUpdateStatus.SgClientQueue, workSet).IsNewWork());
         }
     }
