@@ -313,9 +313,7 @@ namespace ElveTec.DBManager
                     // Output values are copied back by position, which relies on sqldbParamList
                     // having been built in the same order as parmList.
                     int i = 0;
-                    // parmList is enumerated here even when it is null, which throws, unlike the
-                    // other overloads that return early.
-                    foreach (ParamList p in parmList)
+                    foreach (ParamList p in parmList ?? new ParamList[0])
                     {
                         if (p.Direction == ParameterDirection.InputOutput ||
                             p.Direction == ParameterDirection.Output)
@@ -328,9 +326,15 @@ namespace ElveTec.DBManager
                 default:
                     System.Data.OleDb.OleDbParameter[] oleDbParamList = GetOleDbParamList(parmList);
 
-                    // Output and input-output values are not copied back on the OleDb path.
+                    // Output and input-output values are copied back by position, as on the SQL path.
                     if (parmList != null && parmList.Length > 0)
+                    {
                         AffRows = OleDbHelper.ExecuteNonQuery(connectionString, spName, oleDbParamList);
+                        for (int j = 0; j < parmList.Length; j++)
+                            if (parmList[j].Direction == ParameterDirection.InputOutput ||
+                                parmList[j].Direction == ParameterDirection.Output)
+                                parmList[j].Value = oleDbParamList[j].Value;
+                    }
                     break;
             }
 
@@ -457,7 +461,7 @@ namespace ElveTec.DBManager
                 {
                     // The connection string lives in an appSettings entry whose key is the active
                     // DB name, for example "SQL".
-                    connectionString = ConfigurationManager.AppSettings[activeDB];
+                    connectionString = ConfigurationManager.AppSettings[activeDB] ?? String.Empty;
                 }
                 catch (ConfigurationErrorsException ex)
                 {
@@ -552,9 +556,9 @@ namespace ElveTec.DBManager
                 oleDbParam = new System.Data.OleDb.OleDbParameter[parmList.Length];
                 for (int i = 0; i < parmList.Length; i++)
                 {
-                    // Direction is not copied here, so output parameters behave as input on OleDb.
                     oleDbParam[i] = new System.Data.OleDb.OleDbParameter(parmList[i].ParameterName,
                                         parmList[i].DataType);
+                    oleDbParam[i].Direction = parmList[i].Direction;
                     oleDbParam[i].Value = parmList[i].Value;
                 }
             }

@@ -41,7 +41,7 @@ namespace ElveTec.DBManager
             _parameterName = parameterName;
             _dataType = dataType;
             // Parameters start as input; set Direction to Output or InputOutput before the call so
-            // ExecuteNonQuery copies the value back after the SQL Server call.
+            // ExecuteNonQuery copies the value back after the call.
             Direction = System.Data.ParameterDirection.Input;
         }
 
@@ -99,8 +99,7 @@ namespace ElveTec.DBManager
             {
                 return _value;
             }
-            // Writable so output and input-output values can be filled in after a SQL Server
-            // non-query call.
+            // Writable so output and input-output values can be filled in after a non-query call.
             set
             {
                 _value = value;

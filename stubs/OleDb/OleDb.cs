@@ -7,6 +7,7 @@
 //   run as they are, parameters bound by name. A StoredProcedure command runs the SQL saved under
 //   its name, as Access keeps saved queries, in the table
 //       CREATE TABLE SavedQueries (Name TEXT PRIMARY KEY, Body TEXT)
+//   An output parameter of a non-query takes the column of its name from the first row.
 using System.Collections.Generic;
 using System.Data.Common;
 using System.IO;
@@ -152,7 +153,17 @@ namespace System.Data.OleDb
 
         public int ExecuteNonQuery()
         {
-            return CreateSqliteCommand().ExecuteNonQuery();
+            if (Parameters.TrueForAll(parameter => parameter.Direction == ParameterDirection.Input))
+                return CreateSqliteCommand().ExecuteNonQuery();
+            using (DbDataReader reader = CreateSqliteCommand().ExecuteReader())
+            {
+                if (reader.Read())
+                    for (int i = 0; i < reader.FieldCount; i++)
+                        foreach (OleDbParameter parameter in Parameters)
+                            if (parameter.Direction != ParameterDirection.Input && string.Equals(parameter.ParameterName.TrimStart('@'), reader.GetName(i), StringComparison.OrdinalIgnoreCase))
+                                parameter.Value = reader.GetValue(i);
+                return reader.RecordsAffected;
+            }
         }
 
         public object ExecuteScalar()
@@ -194,6 +205,8 @@ namespace System.Data.OleDb
         public string ParameterName { get; set; }
 
         public object Value { get; set; }
+
+        public ParameterDirection Direction { get; set; } = ParameterDirection.Input;
     }
 
     /// <summary>

@@ -20,6 +20,7 @@ namespace BackEnd.Tests
         public int NonQuery(string strSql) { return AbstractDBManager.ExecuteNonQuery(CommandType.Text, strSql); }
         public object Scalar(string strSpName, params object[] namesAndValues) { return AbstractDBManager.ExecuteScalar(strSpName, Params(namesAndValues)); }
         public int Procedure(string strSpName, params object[] namesAndValues) { return AbstractDBManager.ExecuteNonQuery(strSpName, Params(namesAndValues)); }
+        public int ProcedureWithoutList(string strSpName) { return AbstractDBManager.ExecuteNonQuery(strSpName, null); }
         public DataTable ProcedureTable(string strSpName, params object[] namesAndValues) { return AbstractDBManager.ExecuteDataTable(strSpName, Params(namesAndValues)); }
 
         public object Output(string strSpName, string strName)
@@ -125,6 +126,12 @@ namespace BackEnd.Tests
         public void AStoredProcedureWithParametersReturnsItsScalar()
         {
             Assert.Equal("Bob", calls.Scalar("GetPatient", "@Id", 2));
+        }
+
+        [Fact]
+        public void AStoredProcedureOutputParameterComesBackInTheParamList()
+        {
+            Assert.Equal(2L, calls.Output("CountPatients", "@Total"));
         }
 
         [Fact]

@@ -46,6 +46,12 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public void AStoredProcedureCallWithoutAParameterListRunsNothing()
+        {
+            Assert.Equal(-1, calls.ProcedureWithoutList("RenamePatient"));
+        }
+
+        [Fact]
         public void DateTimeMinValueArrivesAsJanuaryFirst1754()
         {
             Assert.StartsWith("1754-01-01", calls.SendDate("Echo", "@Value", DateTime.MinValue).ToString());
