@@ -40,7 +40,7 @@ namespace CynoZo
                                                         string FileName);
 
         [DllImport("kernel32")]
-        private static extern long WritePrivateProfileString(string section,
+        private static extern int WritePrivateProfileString(string section,
                                                             string key,
                                                             string val,
                                                             string FileName);

@@ -208,7 +208,7 @@ static void visit_update(void *state, const char *line, const char *line_end, in
     fprintf(u->out, "%.*s\n", (int)(line_end - line), line);
 }
 
-long WritePrivateProfileString(const char *section, const char *key, const char *value, const char *file_name)
+int WritePrivateProfileString(const char *section, const char *key, const char *value, const char *file_name)
 {
     struct update u = { section, key, value != NULL ? value : "", NULL, 0, 0 };
     size_t name_length = strlen(file_name);
