@@ -213,7 +213,10 @@ namespace CynoZo
                 DateTime.TryParse(iniFile.GetEntryValue(job.ServiceInfoKey, "LastDownloadTime", string.Empty),
                     CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out dtLastDownloadTime);
 
-                ChannelFactory<ISeigalDataService> factory = new ChannelFactory<ISeigalDataService>("BasicHttpBinding_ISeigalDataService");
+                ChannelFactory<ISeigalDataService> factory;
+                // Mono reads the endpoint configuration unsafely when two jobs start at once.
+                lock (flags)
+                    factory = new ChannelFactory<ISeigalDataService>("BasicHttpBinding_ISeigalDataService");
                 try
                 {
                     ISeigalDataService client = factory.CreateChannel();
