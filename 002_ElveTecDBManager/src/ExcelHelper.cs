@@ -90,11 +90,11 @@ namespace ElveTec.DBManager
                 cnn.Open();
 
                 OleDbDataAdapter adptr = new OleDbDataAdapter(cmd);
-                DataSet customersData = new DataSet();
+                DataSet excelData = new DataSet();
                 // The table is fetched by name from the dataset filled inside the using block; the
                 // DataTable stays usable after the connection is disposed.
-                adptr.Fill(customersData, "ExcelTable");
-                dtbl = customersData.Tables["ExcelTable"];
+                adptr.Fill(excelData, "ExcelTable");
+                dtbl = excelData.Tables["ExcelTable"];
             }
 
             return dtbl;
